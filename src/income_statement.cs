@@ -1,0 +1,4 @@
+using MSXML2;
+namespace Quarterly_Analysis
+{
+}
