@@ -30,13 +30,12 @@ namespace Quarterly_Analysis
             {
                 Console.WriteLine("Wrong input");
             }
-            // Before May the report of the fourth quarter of the previous year is still the one
-            // looked for, so the year used in lookups and file names goes back by one.
-            if (month <= (int)4) Program.dummy = year - 1; else Program.dummy = year;    //以 dummy 取代 year
+            // Before May, and whenever the target is the fourth quarter, the report looked for is
+            // one of the previous year, so the year used in lookups and file names goes back by one.
+            if (month <= (int)4 || quarter == "4Q") Program.dummy = year - 1; else Program.dummy = year;    //以 dummy 取代 year
             // 開啟檔案確認股價清單
             string[] lines = File.ReadAllLines("stock_id.txt");
-            // The last line of stock_id.txt is never processed.
-            for (int i = 0; i < lines.Length - 1; i++)
+            for (int i = 0; i < lines.Length; i++)
             {
                 a.WebSearch(lines[i]);
                 Console.WriteLine(lines[i] + " is ok");
