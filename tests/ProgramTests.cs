@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Quarterly_Analysis;
+using Xunit;
+
+namespace Quarterly_Analysis.Tests
+{
+    // One class: every test changes the working folder, Console.In and Program's statics.
+    public class ProgramTests : IDisposable
+    {
+        private readonly string home = Directory.GetCurrentDirectory();
+        private readonly string work = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+        public ProgramTests()
+        {
+            Directory.CreateDirectory(work);
+            Directory.SetCurrentDirectory(work);
+        }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(home);
+            Directory.Delete(work, true);
+        }
+
+        // Runs Main as a user does on the given month and day, typing the given answer.
+        private static void Run(int month, int date, string typed, params string[] ids)
+        {
+            File.WriteAllLines("stock_id.txt", ids);
+            foreach (string name in new[] { "month", "date" })
+                typeof(Program).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)
+                    .SetValue(null, name == "month" ? month : date);
+            Console.SetIn(new StringReader(typed + "\n"));
+            typeof(Program).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });
+        }
+
+        // A quarterly income statement page as judgeman and storage_trigger read it: items 1 to 49,
+        // eight quarters each, newest first; a negative value sits in a t3r1 cell.
+        private static string Page(string period, string eps = "1,200")
+        {
+            string[] row = { "1,200", "1,100", "1,000", "900", "1,000", "800", "700", "-50" };
+            StringBuilder page = new StringBuilder("<table><tr><td>期別</td><td class=\"t2\">" + period + "</td></tr><tr>");
+            for (int i = 1; i <= 49; i++)
+                foreach (string value in i == 49 ? new[] { eps }.Concat(row.Skip(1)) : row)
+                    page.Append(value.StartsWith("-") ? "<td class=\"t3r1\">" : "<td class=\"t3n1\">").Append(value).Append("</td>");
+            return page.Append("</tr></table>").ToString();
+        }
+
+        private static void Cache(string id, string page)
+        {
+            File.WriteAllText("income_statement\\" + id + ".xml", page);
+        }
+
+        [Fact]
+        public void ScreensCachedPagesIntoResultFiles()
+        {
+            int year = Program.year;
+            Cache("1101", "<html>沒有資料</html>");
+            Cache("1102", Page((year - 1) + ".2Q"));
+            Cache("1103", Page(year + ".1Q"));
+            Cache("2317", Page(year + ".2Q", "1,000"));
+            Cache("2330", Page(year + ".2Q"));
+
+            Run(9, 1, "", "1101", "1102", "1103", "2317", "2330");
+
+            string[] crowns = File.ReadAllLines("四冠王" + year + "2Q.txt");
+            Assert.Equal("2330", crowns[0]);
+            Assert.Equal(2, crowns.Length);
+            Assert.StartsWith("Time: ", crowns[1]);
+            Assert.Equal(new[] { "2330 [QoQ is 9.09%] [YoY is 20.00%]" }, File.ReadAllLines("每股盈餘" + year + "2Q.txt"));
+            foreach (string item in new[] { "營業收入淨額", "營業毛利", "營業利益" })
+                Assert.Equal(new[] { "2317", "2330" }, File.ReadAllLines(item + year + "2Q.txt").Select(l => l.Split(' ')[0]));
+            Assert.Equal(new[] { "1101", "1102", "1103" }, File.ReadAllLines("無法解析ID_" + year + "2Q.txt"));
+        }
+
+        [Theory]
+        [InlineData(5, 10, "", "4Q", -1)]
+        [InlineData(5, 18, "", "1Q", 0)]
+        [InlineData(8, 5, "2Q", "2Q", 0)]
+        [InlineData(9, 5, "1Q", "2Q", 0)]
+        [InlineData(2, 5, "", "3Q", -1)]
+        public void PicksTheQuarterAndItsYear(int month, int date, string typed, string quarter, int yearShift)
+        {
+            Run(month, date, typed);
+
+            Assert.Equal(quarter, Program.quarter);
+            Assert.Equal(Program.year + yearShift, Program.dummy);
+        }
+    }
+}
