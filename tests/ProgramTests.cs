@@ -1,8 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using Quarterly_Analysis;
 using Xunit;
 
@@ -74,6 +78,44 @@ namespace Quarterly_Analysis.Tests
             foreach (string item in new[] { "營業收入淨額", "營業毛利", "營業利益" })
                 Assert.Equal(new[] { "2317", "2330" }, File.ReadAllLines(item + year + "2Q.txt").Select(l => l.Split(' ')[0]));
             Assert.Equal(new[] { "1101", "1102", "1103" }, File.ReadAllLines("無法解析ID_" + year + "2Q.txt"));
+        }
+
+        [Fact]
+        public void DownloadsAndCachesAPageThatIsNotCached()
+        {
+            int year = Program.year;
+            string page = Page(year + ".2Q");
+            TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            IWebProxy before = HttpClient.DefaultProxy;
+            HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port);
+            Task<string> request = Task.Run(() =>
+            {
+                using (TcpClient client = proxy.AcceptTcpClient())
+                using (NetworkStream stream = client.GetStream())
+                {
+                    StreamReader reader = new StreamReader(stream);
+                    string requestLine = reader.ReadLine();
+                    while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+                    byte[] body = Encoding.UTF8.GetBytes(page);
+                    stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n"));
+                    stream.Write(body);
+                    return requestLine;
+                }
+            });
+            try
+            {
+                Run(9, 1, "", "2330");
+            }
+            finally
+            {
+                HttpClient.DefaultProxy = before;
+                proxy.Stop();
+            }
+
+            Assert.Contains("zcq_2330.asp.htm", request.Result);
+            Assert.Equal(page, File.ReadAllText("income_statement\\2330.xml"));
+            Assert.Equal("2330", File.ReadAllLines("四冠王" + year + "2Q.txt")[0]);
         }
 
         [Theory]
