@@ -34,9 +34,8 @@ namespace Quarterly_Analysis.Tests
         private static void Run(int month, int date, string typed, params string[] ids)
         {
             File.WriteAllLines("stock_id.txt", ids);
-            foreach (string name in new[] { "month", "date" })
-                typeof(Program).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)
-                    .SetValue(null, name == "month" ? month : date);
+            typeof(Program).GetField("month", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, month);
+            typeof(Program).GetField("date", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, date);
             Console.SetIn(new StringReader(typed + "\n"));
             typeof(Program).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });
         }
