@@ -185,9 +185,11 @@ namespace Quarterly_Analysis
             // 目的 : 利用HTML程式，將檔案讀取下來
             try
             {
-                // A cached page is reused; only when the read fails is the page downloaded and
-                // then written to the cache.
+                // A cached page is reused only while it holds the target period; when the read fails
+                // or the page is of an earlier quarter, the page is downloaded and then written to the cache.
                 str = File.ReadAllText("income_statement\\" + this.id + ".xml");   //串流 I/O
+                if (!str.Contains(Program.dummy + "." + Program.quarter))
+                    throw new IOException("cached page is out of date");
             }
             catch
             {

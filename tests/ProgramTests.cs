@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -6,6 +7,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Quarterly_Analysis;
 using Xunit;
@@ -57,18 +59,62 @@ namespace Quarterly_Analysis.Tests
             File.WriteAllText("income_statement\\" + id + ".xml", page);
         }
 
+        // Runs Main with HttpClient's default proxy set to a server on this machine that answers each
+        // request with pages[id] (or a page without 期別 for any other id); returns the ids requested.
+        private static List<string> RunThroughProxy(Dictionary<string, string> pages, params string[] ids)
+        {
+            TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            List<string> requested = new List<string>();
+            Task serving = Task.Run(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (TcpClient client = proxy.AcceptTcpClient())
+                        using (NetworkStream stream = client.GetStream())
+                        {
+                            StreamReader reader = new StreamReader(stream);
+                            string id = Regex.Match(reader.ReadLine(), @"zcq_(\w+)\.asp\.htm").Groups[1].Value;
+                            while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+                            lock (requested) requested.Add(id);
+                            byte[] body = Encoding.UTF8.GetBytes(pages.TryGetValue(id, out string page) ? page : "<html>沒有資料</html>");
+                            stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n"));
+                            stream.Write(body);
+                        }
+                }
+                catch (SocketException) { }
+            });
+            IWebProxy before = HttpClient.DefaultProxy;
+            HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port);
+            try
+            {
+                Run(9, 1, "", ids);
+            }
+            finally
+            {
+                HttpClient.DefaultProxy = before;
+                proxy.Stop();
+                serving.Wait();
+            }
+            return requested;
+        }
+
         [Fact]
-        public void ScreensCachedPagesIntoResultFiles()
+        public void ScreensPagesIntoResultFiles()
         {
             int year = Program.year;
-            Cache("1101", "<html>沒有資料</html>");
-            Cache("1102", Page((year - 1) + ".2Q"));
-            Cache("1103", Page(year + ".1Q"));
             Cache("2317", Page(year + ".2Q", "1,000"));
             Cache("2330", Page(year + ".2Q"));
+            Dictionary<string, string> pages = new Dictionary<string, string>
+            {
+                ["1102"] = Page((year - 1) + ".2Q"),
+                ["1103"] = Page(year + ".1Q"),
+            };
 
-            Run(9, 1, "", "1101", "1102", "1103", "2317", "2330");
+            List<string> requested = RunThroughProxy(pages, "1101", "1102", "1103", "2317", "2330");
 
+            Assert.Equal(new[] { "1101", "1102", "1103" }, requested);
             string[] crowns = File.ReadAllLines("四冠王" + year + "2Q.txt");
             Assert.Equal("2330", crowns[0]);
             Assert.Equal(2, crowns.Length);
@@ -79,42 +125,21 @@ namespace Quarterly_Analysis.Tests
             Assert.Equal(new[] { "1101", "1102", "1103" }, File.ReadAllLines("無法解析ID_" + year + "2Q.txt"));
         }
 
+        // A page that is not cached, or whose cached copy is of an earlier quarter, is downloaded and cached.
         [Fact]
-        public void DownloadsAndCachesAPageThatIsNotCached()
+        public void DownloadsAndCachesAPageThatIsNotCachedOrOutOfDate()
         {
             int year = Program.year;
             string page = Page(year + ".2Q");
-            TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
-            proxy.Start();
-            IWebProxy before = HttpClient.DefaultProxy;
-            HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port);
-            Task<string> request = Task.Run(() =>
-            {
-                using (TcpClient client = proxy.AcceptTcpClient())
-                using (NetworkStream stream = client.GetStream())
-                {
-                    StreamReader reader = new StreamReader(stream);
-                    string requestLine = reader.ReadLine();
-                    while (!string.IsNullOrEmpty(reader.ReadLine())) { }
-                    byte[] body = Encoding.UTF8.GetBytes(page);
-                    stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n"));
-                    stream.Write(body);
-                    return requestLine;
-                }
-            });
-            try
-            {
-                Run(9, 1, "", "2330");
-            }
-            finally
-            {
-                HttpClient.DefaultProxy = before;
-                proxy.Stop();
-            }
+            Cache("2330", Page(year + ".1Q"));
+            Dictionary<string, string> pages = new Dictionary<string, string> { ["1101"] = page, ["2330"] = page };
 
-            Assert.Contains("zcq_2330.asp.htm", request.Result);
-            Assert.Equal(page, File.ReadAllText("income_statement\\2330.xml"));
-            Assert.Equal("2330", File.ReadAllLines("四冠王" + year + "2Q.txt")[0]);
+            List<string> requested = RunThroughProxy(pages, "1101", "2330");
+
+            Assert.Equal(new[] { "1101", "2330" }, requested);
+            foreach (string id in requested)
+                Assert.Equal(page, File.ReadAllText("income_statement\\" + id + ".xml"));
+            Assert.Equal(new[] { "1101", "2330" }, File.ReadAllLines("四冠王" + year + "2Q.txt").Take(2));
         }
 
         [Theory]
