@@ -77,7 +77,7 @@ namespace Quarterly_Analysis.Tests
                             StreamReader reader = new StreamReader(stream);
                             string id = Regex.Match(reader.ReadLine(), @"zcq_(\w+)\.asp\.htm").Groups[1].Value;
                             while (!string.IsNullOrEmpty(reader.ReadLine())) { }
-                            lock (requested) requested.Add(id);
+                            requested.Add(id);
                             byte[] body = Encoding.UTF8.GetBytes(pages.TryGetValue(id, out string page) ? page : "<html>沒有資料</html>");
                             stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n"));
                             stream.Write(body);
