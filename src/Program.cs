@@ -21,7 +21,7 @@ namespace Quarterly_Analysis
             try
             {
                 if (args != null)
-                    if ((str == "1Q" && month == (int)5) || (str == "2Q" && month == (int)8) || (str == "3Q" && month == (int)11) || (str == "4Q" && month == 2))
+                    if ((str == "1Q" && month == 5) || (str == "2Q" && month == 8) || (str == "3Q" && month == 11) || (str == "4Q" && month == 2))
                         quarter = str;
                     else
                         quarter = Quarter(month);                                                                                                    //若輸入正確, 即跳過quarter這個function
@@ -32,7 +32,7 @@ namespace Quarterly_Analysis
             }
             // Before May, and whenever the target is the fourth quarter, the report looked for is
             // one of the previous year, so the year used in lookups and file names goes back by one.
-            if (month <= (int)4 || quarter == "4Q") Program.dummy = year - 1; else Program.dummy = year;    //以 dummy 取代 year
+            if (month <= 4 || quarter == "4Q") Program.dummy = year - 1; else Program.dummy = year;    //以 dummy 取代 year
             // 開啟檔案確認股價清單
             string[] lines = File.ReadAllLines("stock_id.txt");
             for (int i = 0; i < lines.Length; i++)
@@ -230,7 +230,7 @@ namespace Quarterly_Analysis
                     // order, eight columns per item, newest quarter in column 0.
                     allvalue = new double[rowNum, columnNum];
                     for (int i = 0; i < columnNum; i++)  //躺著的第一排
-                        allvalue[0, i] = (double)i;
+                        allvalue[0, i] = i;
                     for (int i = 1; i < rowNum; i++)
                         for (int j = 0; j < columnNum; j++)
                             allvalue[i, j] = storage_trigger(ref flag);
