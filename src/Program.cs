@@ -42,12 +42,10 @@ namespace Quarterly_Analysis
             }
             DateTime e = DateTime.Now;
             TimeSpan elapsedSpan = e - s;
-            string dummy;
             // Appends, so repeated runs add timing lines to the same result file.
             using (StreamWriter ww = new StreamWriter(@"四冠王" + Program.dummy + Program.quarter + ".txt", true))
             {
-                dummy = elapsedSpan.TotalMilliseconds.ToString();
-                ww.WriteLine("Time: " + dummy + "ms(毫秒)");
+                ww.WriteLine("Time: " + elapsedSpan.TotalMilliseconds + "ms(毫秒)");
             }
         }
         /// <summary>
