@@ -10,7 +10,7 @@ namespace Quarterly_Analysis
         public static string quarter;
         private static int month;
         private static int date;
-        public static int dummy;
+        public static int target_year;
         private static void Main(string[] args)
         {
             DateTime s = DateTime.Now;
@@ -32,7 +32,7 @@ namespace Quarterly_Analysis
             }
             // Before May, and whenever the target is the fourth quarter, the report looked for is
             // one of the previous year, so the year used in lookups and file names goes back by one.
-            if (month <= 4 || quarter == "4Q") Program.dummy = year - 1; else Program.dummy = year;    //以 dummy 取代 year
+            if (month <= 4 || quarter == "4Q") Program.target_year = year - 1; else Program.target_year = year;    //以 target_year 取代 year
             // 開啟檔案確認股價清單
             string[] lines = File.ReadAllLines("stock_id.txt");
             for (int i = 0; i < lines.Length; i++)
@@ -43,7 +43,7 @@ namespace Quarterly_Analysis
             DateTime e = DateTime.Now;
             TimeSpan elapsedSpan = e - s;
             // Appends, so repeated runs add timing lines to the same result file.
-            using (StreamWriter ww = new StreamWriter(@"四冠王" + Program.dummy + Program.quarter + ".txt", true))
+            using (StreamWriter ww = new StreamWriter(@"四冠王" + Program.target_year + Program.quarter + ".txt", true))
             {
                 ww.WriteLine("Time: " + elapsedSpan.TotalMilliseconds + "ms(毫秒)");
             }
@@ -186,7 +186,7 @@ namespace Quarterly_Analysis
                 // A cached page is reused only while it holds the target period; when the read fails
                 // or the page is of an earlier quarter, the page is downloaded and then written to the cache.
                 str = File.ReadAllText("income_statement\\" + this.id + ".xml");   //串流 I/O
-                if (!str.Contains(Program.dummy + "." + Program.quarter))
+                if (!str.Contains(Program.target_year + "." + Program.quarter))
                     throw new IOException("cached page is out of date");
             }
             catch
@@ -216,11 +216,11 @@ namespace Quarterly_Analysis
             int start = str.IndexOf(key1, flag);
             int end = str.IndexOf(key2, start);
             // The period cell holds year.quarter in ROC years, e.g. "103.2Q" splits into "103" and
-            // "2Q", which are compared with Program.dummy and Program.quarter.
+            // "2Q", which are compared with Program.target_year and Program.quarter.
             string temp = str.Substring((start + key1.Length), (end - start - key1.Length));
             string[] year_quarter = temp.Split('.');
             flag = end;
-            if (Convert.ToInt32(year_quarter[0]) == Program.dummy)
+            if (Convert.ToInt32(year_quarter[0]) == Program.target_year)
             {
                 if (Program.quarter == year_quarter[1])
                 {
@@ -240,7 +240,7 @@ namespace Quarterly_Analysis
                     financial_ratio(10);
                     financial_ratio(49);
                     if (CountNum == 4)
-                        using (StreamWriter dd = new StreamWriter("四冠王" + Program.dummy + Program.quarter + ".txt", true))
+                        using (StreamWriter dd = new StreamWriter("四冠王" + Program.target_year + Program.quarter + ".txt", true))
                             dd.WriteLine(this.id);
                 }
                 else
@@ -252,7 +252,7 @@ namespace Quarterly_Analysis
             }
             else
             {
-                Console.WriteLine("stock: " + id + "=> find nothing on year " + Program.dummy);
+                Console.WriteLine("stock: " + id + "=> find nothing on year " + Program.target_year);
                 error_id();
                 return false;
             }
@@ -264,14 +264,14 @@ namespace Quarterly_Analysis
             // negative, e.g. 120 >= 110 >= 100.
             if ((this.allvalue[w, 0] >= this.allvalue[w, 1]) && (this.allvalue[w, 1] >= this.allvalue[w, 2]) && (allvalue[w, 2] >= 0))
             {
-                using (StreamWriter cc = new StreamWriter(this.item[w] + Program.dummy + Program.quarter + ".txt", true))
+                using (StreamWriter cc = new StreamWriter(this.item[w] + Program.target_year + Program.quarter + ".txt", true))
                     cc.WriteLine(this.id + " [QoQ is " + string.Format("{0:0.00%}", (this.allvalue[w, 0] - this.allvalue[w, 1]) / this.allvalue[w, 1]) + "] [YoY is " + string.Format("{0:0.00%}", (this.allvalue[w, 0] - this.allvalue[w, 4]) / this.allvalue[w, 4]) + "]");
                 CountNum++;
             }
         }
         private void error_id()
         {
-            using (StreamWriter bb = new StreamWriter("無法解析ID_" + Program.dummy + Program.quarter + ".txt", true))
+            using (StreamWriter bb = new StreamWriter("無法解析ID_" + Program.target_year + Program.quarter + ".txt", true))
                 bb.WriteLine(this.id);
         }
 

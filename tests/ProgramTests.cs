@@ -153,7 +153,7 @@ namespace Quarterly_Analysis.Tests
             Run(month, date, typed);
 
             Assert.Equal(quarter, Program.quarter);
-            Assert.Equal(Program.year + yearShift, Program.dummy);
+            Assert.Equal(Program.year + yearShift, Program.target_year);
         }
     }
 }
