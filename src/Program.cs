@@ -14,7 +14,7 @@ namespace Quarterly_Analysis
         private static void Main(string[] args)
         {
             DateTime s = DateTime.Now;
-            Income_statement a = new Income_statement();
+            Income_statement statement = new Income_statement();
             // 四冠王篩選器
             Console.WriteLine("You can input an suitable quarter(1Q or 2Q or 3Q or 4Q) or just press the key ENTRY.");
             string str = Console.ReadLine();
@@ -37,15 +37,15 @@ namespace Quarterly_Analysis
             string[] lines = File.ReadAllLines("stock_id.txt");
             for (int i = 0; i < lines.Length; i++)
             {
-                a.WebSearch(lines[i]);
+                statement.WebSearch(lines[i]);
                 Console.WriteLine(lines[i] + " is ok");
             }
             DateTime e = DateTime.Now;
             TimeSpan elapsedSpan = e - s;
             // Appends, so repeated runs add timing lines to the same result file.
-            using (StreamWriter ww = new StreamWriter(@"四冠王" + Program.target_year + Program.quarter + ".txt", true))
+            using (StreamWriter writer = new StreamWriter(@"四冠王" + Program.target_year + Program.quarter + ".txt", true))
             {
-                ww.WriteLine("Time: " + elapsedSpan.TotalMilliseconds + "ms(毫秒)");
+                writer.WriteLine("Time: " + elapsedSpan.TotalMilliseconds + "ms(毫秒)");
             }
         }
         /// <summary>
@@ -240,8 +240,8 @@ namespace Quarterly_Analysis
                     financial_ratio(10);
                     financial_ratio(49);
                     if (CountNum == 4)
-                        using (StreamWriter dd = new StreamWriter("四冠王" + Program.target_year + Program.quarter + ".txt", true))
-                            dd.WriteLine(this.id);
+                        using (StreamWriter writer = new StreamWriter("四冠王" + Program.target_year + Program.quarter + ".txt", true))
+                            writer.WriteLine(this.id);
                 }
                 else
                 {
@@ -258,21 +258,21 @@ namespace Quarterly_Analysis
             }
             return true;
         }
-        private void financial_ratio(int w)
+        private void financial_ratio(int row)
         {
             // Passes when the latest three quarters never fall and the oldest of them is not
             // negative, e.g. 120 >= 110 >= 100.
-            if ((this.allvalue[w, 0] >= this.allvalue[w, 1]) && (this.allvalue[w, 1] >= this.allvalue[w, 2]) && (allvalue[w, 2] >= 0))
+            if ((this.allvalue[row, 0] >= this.allvalue[row, 1]) && (this.allvalue[row, 1] >= this.allvalue[row, 2]) && (allvalue[row, 2] >= 0))
             {
-                using (StreamWriter cc = new StreamWriter(this.item[w] + Program.target_year + Program.quarter + ".txt", true))
-                    cc.WriteLine(this.id + " [QoQ is " + string.Format("{0:0.00%}", (this.allvalue[w, 0] - this.allvalue[w, 1]) / this.allvalue[w, 1]) + "] [YoY is " + string.Format("{0:0.00%}", (this.allvalue[w, 0] - this.allvalue[w, 4]) / this.allvalue[w, 4]) + "]");
+                using (StreamWriter writer = new StreamWriter(this.item[row] + Program.target_year + Program.quarter + ".txt", true))
+                    writer.WriteLine(this.id + " [QoQ is " + string.Format("{0:0.00%}", (this.allvalue[row, 0] - this.allvalue[row, 1]) / this.allvalue[row, 1]) + "] [YoY is " + string.Format("{0:0.00%}", (this.allvalue[row, 0] - this.allvalue[row, 4]) / this.allvalue[row, 4]) + "]");
                 CountNum++;
             }
         }
         private void error_id()
         {
-            using (StreamWriter bb = new StreamWriter("無法解析ID_" + Program.target_year + Program.quarter + ".txt", true))
-                bb.WriteLine(this.id);
+            using (StreamWriter writer = new StreamWriter("無法解析ID_" + Program.target_year + Program.quarter + ".txt", true))
+                writer.WriteLine(this.id);
         }
 
         /// <summary>
